@@ -1,0 +1,7 @@
+namespace UniversalWand.Core
+{
+    public enum SpellCastStyle
+    {
+        Projectile
+    }
+}

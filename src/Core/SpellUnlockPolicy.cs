@@ -1,0 +1,7 @@
+namespace UniversalWand.Core
+{
+    public enum SpellUnlockPolicy
+    {
+        SourceWeapon
+    }
+}

@@ -1,0 +1,8 @@
+namespace UniversalWand.Custom
+{
+    internal enum CustomSpellToggle
+    {
+        Off,
+        On
+    }
+}

@@ -1,0 +1,9 @@
+namespace UniversalWand.Custom
+{
+    internal enum LightningPhase
+    {
+        PurpleGathering,
+        BlueStrike,
+        RedDischarge
+    }
+}

@@ -1,0 +1,9 @@
+namespace UniversalWand.Custom
+{
+    internal enum TelekinesisSecondaryAction
+    {
+        None,
+        Release,
+        Raise
+    }
+}

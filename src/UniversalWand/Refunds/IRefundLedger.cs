@@ -1,0 +1,6 @@
+namespace UniversalWand.Refunds;
+
+internal interface IRefundLedger
+{
+    RefundReservation Reserve(long playerId, out IRefundReceipt receipt);
+}

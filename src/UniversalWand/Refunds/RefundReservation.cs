@@ -1,0 +1,7 @@
+namespace UniversalWand.Refunds;
+
+internal enum RefundReservation
+{
+    Reserved,
+    AlreadyClaimed
+}

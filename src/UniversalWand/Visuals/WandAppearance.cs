@@ -1,0 +1,7 @@
+namespace UniversalWand.Visuals;
+
+internal enum WandAppearance
+{
+    SilverCore,
+    ClassicWood
+}
