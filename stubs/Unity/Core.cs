@@ -288,6 +288,8 @@ namespace UnityEngine
 
         public Transform transform => (Transform)m_components[0];
         public GameObject gameObject => this;
+
+        public static GameObject Find(string name) => EngineLoop.Live.FirstOrDefault(go => go.activeInHierarchy && go.name == name);
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;

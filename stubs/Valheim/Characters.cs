@@ -333,6 +333,14 @@ public class Player : Humanoid
 
     private bool TakeInput() => !IsDead() && !InCutscene() && !IsTeleporting();
 
+    // The local player's attack input: a held Attack (or SecondaryAttack) button keeps starting attacks.
+    private void Update()
+    {
+        if (this != m_localPlayer || !TakeInput()) return;
+        if (ZInput.GetButton("Attack")) StartAttack(null, false);
+        else if (ZInput.GetButton("SecondaryAttack")) StartAttack(null, true);
+    }
+
     public float GetEitr() => m_eitr;
     public override bool HaveEitr(float amount = 0f) => m_eitr >= amount;
     public override void UseEitr(float amount) => m_eitr = Math.Max(0f, m_eitr - amount);
