@@ -33,18 +33,14 @@ namespace Jotunn.Entities
             CustomRPC handler = Jotunn.Managers.NetworkManager.Instance.Find(Name, receiver);
             if (handler == null) return;
             var copy = new ZPackage(package.GetArray());
-            ZNet.instance = receiver;
-            try
+            ZNet.RunAs(receiver, () =>
             {
                 IEnumerator routine = receiver.IsServer() ? handler.ServerReceive(sender.m_uid, copy) : handler.ClientReceive(sender.m_uid, copy);
                 while (routine != null && routine.MoveNext())
                 {
                 }
-            }
-            finally
-            {
-                ZNet.instance = sender;
-            }
+                return true;
+            });
         }
     }
 }

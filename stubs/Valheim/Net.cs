@@ -135,6 +135,29 @@ public class ZNet : MonoBehaviour
     public bool m_isServer = true;
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
+    // Several peers can run in one process: each world keeps its own local player while another runs.
+    internal Player m_localPlayerOfWorld;
+
+    /// <summary>Runs code as the given peer's process would: its world and its local player current.</summary>
+    internal static T RunAs<T>(ZNet world, Func<T> action)
+    {
+        ZNet current = instance;
+        Player player = Player.m_localPlayer;
+        if (current != null) current.m_localPlayerOfWorld = player;
+        instance = world;
+        Player.m_localPlayer = world != null ? world.m_localPlayerOfWorld : null;
+        try
+        {
+            return action();
+        }
+        finally
+        {
+            if (world != null) world.m_localPlayerOfWorld = Player.m_localPlayer;
+            instance = current;
+            Player.m_localPlayer = player;
+        }
+    }
+
     private void Awake()
     {
         instance = this;

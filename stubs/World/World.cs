@@ -95,7 +95,54 @@ public static class World
 
     public static Player SpawnPlayer()
     {
-        var go = new GameObject("Player") { layer = LayerMask.NameToLayer("character") };
+        Player player = CreatePlayer("Player");
+        Player.m_localPlayer = player;
+        s_profile.LoadPlayerData(player);
+        return player;
+    }
+
+    /// <summary>Another peer's world in this process: a ZNet that is not the current one.</summary>
+    public static ZNet AddPeer(long uid)
+    {
+        ZNet current = ZNet.instance;
+        ZNet world = new GameObject("_NetworkManager" + uid).AddComponent<ZNet>();
+        world.m_uid = uid;
+        ZNet.instance = current;
+        NetworkManager.Instance.AddWorld(world);
+        return world;
+    }
+
+    /// <summary>Connects a client to a server (the handshake tells the client which mods the server runs).</summary>
+    public static void Connect(ZNet client, ZNet server, Player character, params string[] serverModules)
+    {
+        client.m_isServer = false;
+        client.m_peers.Add(new ZNetPeer { m_uid = server.m_uid, m_server = true, m_playerName = "Server" });
+        server.m_peers.Add(new ZNetPeer { m_uid = client.m_uid, m_characterID = character.GetZDOID(), m_refPos = character.transform.position, m_playerName = character.m_name });
+        Jotunn.Utils.ModCompatibility.ReceiveServerModules(server.m_uid, serverModules);
+        GameLog.Write("Connected to server " + server.m_uid + " running " + (serverModules.Length > 0 ? string.Join(", ", serverModules) : "no mods") + ".");
+    }
+
+    /// <summary>Runs code as the given peer does (its world current).</summary>
+    public static T RunIn<T>(ZNet world, Func<T> action) => ZNet.RunAs(world, action);
+
+    public static void RunIn(ZNet world, Action action) => ZNet.RunAs(world, () =>
+    {
+        action();
+        return true;
+    });
+
+    /// <summary>Another player's character, owned by that player's world.</summary>
+    public static Player SpawnPeerPlayer(ZNet world, string name) => RunIn(world, () =>
+    {
+        Player player = CreatePlayer("Player");
+        player.SetPlayerID(world.m_uid, name);
+        Player.m_localPlayer = player;
+        return player;
+    });
+
+    private static Player CreatePlayer(string name)
+    {
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
         go.AddComponent<ZNetView>();
         Rigidbody body = go.AddComponent<Rigidbody>();
         body.isKinematic = true;
@@ -112,8 +159,6 @@ public static class World
         equipment.m_isPlayer = true;
         Player player = go.AddComponent<Player>();
         equipment.m_playerComponent = player;
-        Player.m_localPlayer = player;
-        s_profile.LoadPlayerData(player);
         return player;
     }
 
@@ -254,6 +299,9 @@ public static class World
         text.AppendLine("Character data: " + string.Join(", ", Player.m_customData.Select(pair => pair.Key + "=" + pair.Value)));
         text.AppendLine("Inventory:");
         foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems()) text.AppendLine("  " + Describe(item));
+        text.AppendLine("World objects:");
+        foreach (Rigidbody body in Resources.FindObjectsOfTypeAll<Rigidbody>().Where(b => b.gameObject.activeInHierarchy && b.GetComponent<Player>() == null))
+            text.AppendLine("  " + body.name + " at " + body.transform.position + (body.GetComponent<Character>() is Character c ? " health " + c.GetHealth() : ""));
         text.AppendLine("Scene objects:");
         foreach (GameObject go in Resources.FindObjectsOfTypeAll<Transform>().Select(t => t.gameObject)
             .Where(go => go.activeInHierarchy && go.name.StartsWith("UniversalWand", StringComparison.Ordinal)))
