@@ -3,7 +3,9 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using BepInEx.Configuration;
 using UnityEngine;
+using UniversalWand.Custom;
 
 internal static class Program
 {
@@ -14,7 +16,7 @@ internal static class Program
         World.LoadPlugins(typeof(UniversalWand.UniversalWandPlugin).Assembly);
         World.Start();
         World.Frames(1);
-        Console.WriteLine("Ready. Commands: give, craft, equip, drop, pickup, press, hold, release, attack, secondary, aim, place, run, set, save, show, quit.");
+        Console.WriteLine("Ready. Commands: give, craft, equip, drop, pickup, press, hold, release, attack, secondary, aim, place, run, set, save, oldsave, connect, observe, show, quit.");
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -59,9 +61,28 @@ internal static class Program
                 World.Frames(1);
                 break;
             case "save": World.SaveAndReload(); break;
+            case "oldsave": World.LoadOldSave(word[1], word.Length > 2 && word[2] == "mine" ? World.LocalPlayerId : 0L); World.Frames(1); break;
+            case "connect": Connect(word.Length > 1 && word[1] == "modded"); break;
+            case "observe":
+                GameObject shown = World.Observe();
+                Console.WriteLine("Others see in the hand: " + (shown == null ? "nothing" : string.Join(", ", shown.GetComponentsInChildren<Transform>().Select(t => t.name))));
+                break;
             case "show": Console.Write(World.State()); break;
             default: Console.WriteLine("! Unknown command: " + word[0]); break;
         }
+    }
+
+    // This world becomes a client of a server; a modded server runs the plugin's custom-spell network with the setting On.
+    private static void Connect(bool modded)
+    {
+        ZNet server = World.AddPeer(2);
+        World.Connect(ZNet.instance, server, World.Player, modded ? new[] { UniversalWand.UniversalWandPlugin.PluginGuid } : new string[0]);
+        if (!modded) return;
+        var config = new ConfigFile(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "server", UniversalWand.UniversalWandPlugin.PluginGuid + ".cfg"), true);
+        ConfigEntry<CustomSpellToggle> setting = config.Bind("Custom Spells", "Custom Added Spells", CustomSpellToggle.On);
+        CustomSpellNetwork network = World.RunIn(server, () => new CustomSpellNetwork(setting, message => Console.WriteLine("[Server] " + message)));
+        World.RunIn(server, network.Tick);
+        EngineLoop.FrameEnded += () => World.RunIn(server, network.Tick);
     }
 
     private static int Number(string[] word, int index, int fallback)

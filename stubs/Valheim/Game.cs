@@ -14,10 +14,11 @@ public class PlayerProfile
     private readonly string m_playerName;
     private byte[] m_playerData;
 
-    public PlayerProfile(string name, long playerID)
+    public PlayerProfile(string name, long playerID, byte[] playerData = null)
     {
         m_playerName = name;
         m_playerID = playerID;
+        m_playerData = playerData;
     }
 
     public long GetPlayerID() => m_playerID;

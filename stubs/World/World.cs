@@ -23,6 +23,8 @@ public static class World
     private static GameObject s_prefabs;
     private static PlayerProfile s_profile;
     private static bool s_inputHooked;
+    private static VisEquipment s_observer;
+    private static ZNet s_observerWorld;
 
     public static Player Player => Player.m_localPlayer;
     public static IReadOnlyList<BaseUnityPlugin> Plugins => s_plugins;
@@ -172,6 +174,48 @@ public static class World
         GameLog.Write("Loaded character " + PlayerName + ".");
     }
 
+    /// <summary>Loads the character from a save an older version wrote: one item of the given prefab, made by the given crafter.</summary>
+    public static void LoadOldSave(string prefab, long crafterId, int quality = 1)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(1);
+        pkg.Write(prefab.GetStableHashCode());
+        pkg.Write(1);
+        pkg.Write(200f);
+        pkg.Write(0);
+        pkg.Write(0);
+        pkg.Write(false);
+        pkg.Write(quality);
+        pkg.Write(0);
+        pkg.Write(crafterId);
+        pkg.Write(crafterId == LocalPlayerId ? PlayerName : "");
+        pkg.Write(0);
+        pkg.Write(0);
+        pkg.Write(false);
+        pkg.Write(0);
+        pkg.Write(-1);
+        UnityEngine.Object.DestroyImmediate(Player.gameObject);
+        s_profile = new PlayerProfile(PlayerName, LocalPlayerId, pkg.GetArray());
+        Game.instance.SetPlayerProfile(s_profile);
+        SpawnPlayer();
+        GameLog.Write("Loaded an older save of " + PlayerName + " holding " + prefab + ".");
+    }
+
+    /// <summary>What another player's client draws for the local player: a copy sharing its ZDO, updated in that client's world.</summary>
+    public static GameObject Observe()
+    {
+        if (s_observer == null)
+        {
+            ZNet world = AddPeer(99);
+            s_observer = RunIn(world, () => CreatePlayer("Player(Observed)")).GetComponent<VisEquipment>();
+            s_observer.enabled = false;
+            s_observer.GetComponent<ZNetView>().SetZDO(Player.GetComponent<ZNetView>().GetZDO());
+            s_observerWorld = world;
+        }
+        RunIn(s_observerWorld, s_observer.UpdateEquipmentVisuals);
+        return s_observer.GetRightItemInstance();
+    }
+
     public static ItemDrop.ItemData Give(string prefab, int amount = 1, int quality = 1)
     {
         ItemDrop.ItemData item = Player.GetInventory().AddItem(prefab, amount, quality, 0, 0L, "", new Vector2i(-1, -1), true, false, false);
@@ -305,7 +349,8 @@ public static class World
         text.AppendLine("Scene objects:");
         foreach (GameObject go in Resources.FindObjectsOfTypeAll<Transform>().Select(t => t.gameObject)
             .Where(go => go.activeInHierarchy && go.name.StartsWith("UniversalWand", StringComparison.Ordinal)))
-            text.AppendLine("  " + go.name + " at " + go.transform.position + (go.transform.parent != null ? " under " + go.transform.parent.name : ""));
+            text.AppendLine("  " + go.name + " at " + go.transform.position + (go.transform.parent != null ? " under " + go.transform.parent.name : "")
+                + (go.GetComponent<MeshRenderer>() is MeshRenderer renderer ? " " + string.Join("/", renderer.sharedMaterials.Select(m => m != null ? m.name : "none")) : ""));
         return text.ToString();
     }
 
