@@ -35,17 +35,6 @@ namespace BepInEx.Configuration
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
-
-        public int Count
-        {
-            get { lock (_lock) return Entries.Count; }
-        }
-
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { lock (_lock) return Entries.Keys.ToList(); }
-        }
 
         public ConfigEntryBase this[ConfigDefinition key]
         {
@@ -57,15 +46,6 @@ namespace BepInEx.Configuration
         public bool ContainsKey(ConfigDefinition key)
         {
             lock (_lock) return Entries.ContainsKey(key);
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (_lock)
-            {
-                entry = Entries.TryGetValue(key, out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
-                return entry != null;
-            }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
@@ -153,7 +133,6 @@ namespace BepInEx.Configuration
                     _suspendSave = wasSuspended;
                 }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes all bound settings (with descriptions) and all orphaned values, grouped by sorted section.</summary>

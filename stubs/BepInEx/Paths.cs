@@ -21,14 +21,5 @@ namespace BepInEx
             get => _config ?? Path.Combine(BepInExRootPath, "config");
             set => _config = value;
         }
-
-        /// <summary>Plugins folder; defaults to BepInExRootPath/plugins unless set explicitly.</summary>
-        public static string PluginPath
-        {
-            get => _plugins ?? Path.Combine(BepInExRootPath, "plugins");
-            set => _plugins = value;
-        }
-
-        private static string _plugins;
     }
 }

@@ -172,7 +172,7 @@ namespace UnityEngine
             }
 
             private static bool Serialized(FieldInfo field)
-                => !field.IsInitOnly && !field.IsNotSerialized
+                => !field.IsInitOnly && !field.IsDefined(typeof(NonSerializedAttribute), false)
                     && (field.IsPublic || field.IsDefined(typeof(SerializeField), false));
 
             private static object CopyValue(object value, Type type, Dictionary<object, object> map, object fallback)

@@ -64,18 +64,6 @@ namespace UnityEngine
             { new GradientColorKey(new Color(1f, 1f, 1f, 1f), 0f), new GradientColorKey(new Color(1f, 1f, 1f, 1f), 1f) };
         [SerializeField] private GradientAlphaKey[] m_alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_colorKeys.Clone();
-            set => m_colorKeys = (GradientColorKey[])(value ?? throw new ArgumentNullException(nameof(value))).Clone();
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_alphaKeys.Clone();
-            set => m_alphaKeys = (GradientAlphaKey[])(value ?? throw new ArgumentNullException(nameof(value))).Clone();
-        }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             if (colorKeys == null) throw new ArgumentNullException(nameof(colorKeys));
@@ -162,8 +150,6 @@ namespace UnityEngine
                 m_constantMax = max;
             }
 
-            public float constantMin { get => m_constantMin; set => m_constantMin = value; }
-            public float constantMax { get => m_constantMax; set => m_constantMax = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -197,10 +183,6 @@ namespace UnityEngine
             }
 
             // As in Unity, the single colour is the same value as colorMax.
-            public Color color { get => m_colorMax; set => m_colorMax = value; }
-            public Color colorMin { get => m_colorMin; set => m_colorMin = value; }
-            public Color colorMax { get => m_colorMax; set => m_colorMax = value; }
-            public Gradient gradient { get => m_gradient; set => m_gradient = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
 
@@ -221,9 +203,6 @@ namespace UnityEngine
                 m_maxCount = count;
             }
 
-            public float time { get => m_time; set => m_time = value; }
-            public short minCount { get => m_minCount; set => m_minCount = value; }
-            public short maxCount { get => m_maxCount; set => m_maxCount = value; }
         }
 
         [Serializable]
@@ -267,7 +246,6 @@ namespace UnityEngine
 
             public bool enabled { get => m_enabled; set => m_enabled = value; }
             public MinMaxCurve rateOverTime { get => m_rateOverTime; set => m_rateOverTime = value; }
-            public int burstCount => m_bursts.Length;
 
             public void SetBursts(Burst[] bursts)
             {
@@ -355,17 +333,6 @@ namespace UnityEngine
             int start = offsetSamples * channels;
             int count = Math.Min(data.Length, m_data.Length);
             for (int i = 0; i < count; i++) m_data[(start + i) % m_data.Length] = data[i];
-            return true;
-        }
-
-        // Reads back what SetData stored, with the same layout and wrap-around.
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentOutOfRangeException(nameof(offsetSamples));
-            int start = offsetSamples * channels;
-            int count = Math.Min(data.Length, m_data.Length);
-            for (int i = 0; i < count; i++) data[i] = m_data[(start + i) % m_data.Length];
             return true;
         }
     }

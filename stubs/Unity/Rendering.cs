@@ -52,7 +52,6 @@ namespace UnityEngine
         [SerializeField] private Material[] m_materials = new Material[0];
         [SerializeField] private ShadowCastingMode m_shadowCastingMode = ShadowCastingMode.On;
         [SerializeField] private bool m_receiveShadows = true;
-        private Material m_instance;
 
         public bool enabled
         {
@@ -74,27 +73,6 @@ namespace UnityEngine
         {
             get => (Material[])m_materials.Clone();
             set => m_materials = value != null ? (Material[])value.Clone() : new Material[0];
-        }
-
-        // Like Unity: reading gives this renderer its own copy of the first material.
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared == null) return null;
-                if (!ReferenceEquals(shared, m_instance))
-                {
-                    m_instance = new Material(shared) { name = shared.name + " (Instance)" };
-                    sharedMaterial = m_instance;
-                }
-                return m_instance;
-            }
-            set
-            {
-                m_instance = value;
-                sharedMaterial = value;
-            }
         }
 
         public ShadowCastingMode shadowCastingMode
@@ -139,7 +117,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         [SerializeField] private Mesh m_mesh;
-        private Mesh m_instance;
 
         public Mesh sharedMesh
         {
@@ -147,26 +124,6 @@ namespace UnityEngine
             set => m_mesh = value;
         }
 
-        // Like Unity: reading gives this filter its own copy of the shared mesh.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh == null) return null;
-                if (!ReferenceEquals(m_mesh, m_instance))
-                {
-                    m_instance = m_mesh.Copy();
-                    m_instance.name = m_mesh.name + " Instance";
-                    m_mesh = m_instance;
-                }
-                return m_instance;
-            }
-            set
-            {
-                m_instance = value;
-                m_mesh = value;
-            }
-        }
     }
 
     public class Mesh : Object
@@ -231,12 +188,6 @@ namespace UnityEngine
             RecalculateBounds();
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            CheckSubMesh(submesh);
-            return (int[])m_subMeshes[submesh].Clone();
-        }
-
         // Each vertex gets the normalised sum of the (area-weighted) normals of the triangles that use it.
         // Unity winds front faces clockwise, for which Cross(b - a, c - a) points out of the face.
         public void RecalculateNormals()
@@ -282,20 +233,6 @@ namespace UnityEngine
             var box = new Bounds(m_vertices[0], default(Vector3));
             for (int i = 1; i < m_vertices.Length; i++) box.Encapsulate(m_vertices[i]);
             m_bounds = box;
-        }
-
-        internal Mesh Copy()
-        {
-            var copy = new Mesh
-            {
-                name = name,
-                m_vertices = (Vector3[])m_vertices.Clone(),
-                m_normals = (Vector3[])m_normals.Clone(),
-                m_bounds = m_bounds
-            };
-            copy.m_subMeshes = new List<int[]>();
-            foreach (int[] part in m_subMeshes) copy.m_subMeshes.Add((int[])part.Clone());
-            return copy;
         }
 
         private void CheckSubMesh(int submesh)
@@ -382,13 +319,13 @@ namespace UnityEngine
 
         public Color color
         {
-            get => GetColor("_Color");
+            get => m_colors.TryGetValue(Key("_Color"), out Color value) ? value : default(Color);
             set => SetColor("_Color", value);
         }
 
         public Texture mainTexture
         {
-            get => GetTexture("_MainTex");
+            get => m_textures.TryGetValue(Key("_MainTex"), out Texture value) ? value : null;
             set => SetTexture("_MainTex", value);
         }
 
@@ -405,26 +342,16 @@ namespace UnityEngine
 
         public void SetColor(string name, Color value) => m_colors[Key(name)] = value;
 
-        public Color GetColor(string name) => m_colors.TryGetValue(Key(name), out Color value) ? value : default(Color);
-
         public void SetFloat(string name, float value) => m_floats[Key(name)] = value;
-
-        public float GetFloat(string name) => m_floats.TryGetValue(Key(name), out float value) ? value : 0f;
 
         // Unity keeps integer properties as floats too.
         public void SetInt(string name, int value) => SetFloat(name, value);
 
-        public int GetInt(string name) => (int)GetFloat(name);
-
         public void SetTexture(string name, Texture value) => m_textures[Key(name)] = value;
-
-        public Texture GetTexture(string name) => m_textures.TryGetValue(Key(name), out Texture value) ? value : null;
 
         public void EnableKeyword(string keyword) => m_keywords.Add(Key(keyword));
 
         public void DisableKeyword(string keyword) => m_keywords.Remove(Key(keyword));
-
-        public bool IsKeywordEnabled(string keyword) => keyword != null && m_keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val)
         {
@@ -494,12 +421,6 @@ namespace UnityEngine
             if (colors.Length != width * height)
                 throw new ArgumentException("SetPixels needs exactly width * height (" + (width * height) + ") colours, got " + colors.Length + ".", nameof(colors));
             m_pixels = (Color[])colors.Clone();
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            return m_pixels != null ? (Color[])m_pixels.Clone() : new Color[width * height];
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
@@ -609,12 +530,6 @@ namespace UnityEngine
         {
             CheckIndex(index);
             m_positions[index] = position;
-        }
-
-        public Vector3 GetPosition(int index)
-        {
-            CheckIndex(index);
-            return m_positions[index];
         }
 
         // Fills as many of the current positionCount points as the array provides.

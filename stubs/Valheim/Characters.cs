@@ -109,7 +109,6 @@ public class Skills
         m_levels[skill] = Math.Min(100f, level + 0.1f * factor);
     }
 
-    public void SetSkillLevel(SkillType skill, float level) => m_levels[skill] = Mathf.Clamp(level, 0f, 100f);
 }
 
 public class SEMan
@@ -142,11 +141,11 @@ public class Character : MonoBehaviour, IDestructible
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
     public bool m_tamed;
+    public bool m_attached;
     public float m_health = 100f;
     public float m_airControl = 0.1f;
     protected ZNetView m_nview;
     private SEMan m_seman;
-    private Transform m_attachPoint;
 
     public enum Faction
     {
@@ -163,7 +162,7 @@ public class Character : MonoBehaviour, IDestructible
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_health <= 0f;
     public bool IsTamed() => m_tamed;
-    public bool IsAttached() => m_attachPoint != null;
+    public bool IsAttached() => m_attached;
     public virtual bool IsPVPEnabled() => false;
     public virtual bool IsDodgeInvincible() => false;
     public float GetHealth() => m_health;
@@ -316,7 +315,6 @@ public class Player : Humanoid
         m_name = name;
     }
 
-    public Skills GetSkills() => m_skills;
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
     public float GetSkillFactor(Skills.SkillType skill) => m_skills.GetSkillFactor(skill);
     public float GetRandomSkillFactor(Skills.SkillType skill) => Mathf.Lerp(0.4f, 1f, GetSkillFactor(skill)) * UnityEngine.Random.Range(0.9f, 1f);

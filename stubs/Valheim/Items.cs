@@ -99,8 +99,6 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Math.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public bool IsWeapon() => m_shared.m_attack != null && m_shared.m_attack.m_attackProjectile != null;
-
         public DamageTypes GetDamage() => m_shared.m_damages.Plus(m_shared.m_damagesPerLevel, Math.Max(0, m_quality - 1));
 
         // What the game writes for an item in a character save or network package.
