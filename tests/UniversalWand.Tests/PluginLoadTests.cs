@@ -16,8 +16,10 @@ namespace UniversalWand.Tests
             string config = File.ReadAllText(ConfigFile);
             foreach (string setting in new[]
             {
-                "[Custom Spells]", "Custom Added Spells = Off", "Enable Alternate Casting = true", "Unlock All Spells = false",
-                "Wand Appearance = SilverCore", "Staff of Protection Key = Keypad0", "Trollstav Key = Keypad9",
+                "Custom Added Spells = Off", "Enable Alternate Casting = true", "Unlock All Spells = false", "Wand Appearance = SilverCore",
+                "Staff of Protection Key = Keypad0", "Staff of Frost Key = Keypad1", "Staff of Embers Key = Keypad2",
+                "Staff of Fracturing Key = Keypad3", "Dundr Key = Keypad4", "Staff of the Wild Key = Keypad5", "Reserved Numpad 6 Key = None",
+                "Reserved Numpad 7 Key = None", "Dead Raiser Key = Keypad8", "Trollstav Key = Keypad9",
                 "Extra Spells Key = KeypadEnter", "Custom Spells Key = KeypadPlus"
             })
                 Assert.Contains(setting, config);
