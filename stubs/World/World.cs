@@ -172,6 +172,7 @@ public static class World
         Frames(1);
         SpawnPlayer();
         GameLog.Write("Loaded character " + PlayerName + ".");
+        Frames(1);
     }
 
     /// <summary>Loads the character from a save an older version wrote: one item of the given prefab, made by the given crafter.</summary>
