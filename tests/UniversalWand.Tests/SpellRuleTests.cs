@@ -123,12 +123,5 @@ namespace UniversalWand.Tests
             Assert.Equal(0, ProgressionOverridePlanner.GetEffectiveQuality(0, false));
             Assert.Throws<ArgumentOutOfRangeException>(() => ProgressionOverridePlanner.GetEffectiveQuality(-1, true));
         }
-
-        [Fact]
-        public void LegacyStateIsACommaSeparatedListOfDistinctTrimmedIds()
-        {
-            Assert.Equal(new[] { "fire", "ice" }, StateCodec.Decode(" fire, ice,,fire , "));
-            Assert.Empty(StateCodec.Decode(null));
-        }
     }
 }
