@@ -145,7 +145,6 @@ namespace UnityEngine
         public GameObject gameObject => collider != null ? collider.gameObject : null;
         public Vector3 relativeVelocity { get; }
         public int contactCount => _contacts.Length;
-        public ContactPoint[] contacts => _contacts;
         public ContactPoint GetContact(int index) => _contacts[index];
     }
 

@@ -23,7 +23,6 @@ public class PlayerProfile
 
     public long GetPlayerID() => m_playerID;
     public string GetName() => m_playerName;
-    public bool HasPlayerData() => m_playerData != null;
 
     public void SavePlayerData(Player player)
     {

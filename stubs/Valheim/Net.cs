@@ -51,7 +51,6 @@ public class ZDO
 
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) => m_prefab = prefab;
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
@@ -172,7 +171,6 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault(peer => peer.m_server);
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(peer => peer.m_uid == uid);
-    public List<ZNetPeer> GetPeers() => m_peers;
     public double GetTimeSeconds() => Time.time;
 }
 
