@@ -80,12 +80,6 @@ public class HitData
     }
 
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-
-    public Character GetAttacker()
-    {
-        GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(m_attacker) : null;
-        return instance != null ? instance.GetComponent<Character>() : null;
-    }
 }
 
 public class Skills

@@ -60,7 +60,6 @@ public class ZSFX : MonoBehaviour
 [Serializable]
 public class Attack
 {
-    public string m_attackAnimation = "";
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public float m_attackEitr;

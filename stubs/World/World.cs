@@ -27,7 +27,6 @@ public static class World
     private static ZNet s_observerWorld;
 
     public static Player Player => Player.m_localPlayer;
-    public static IReadOnlyList<BaseUnityPlugin> Plugins => s_plugins;
 
     // Another installed mod: MagicTweaks is known by its GUID only; Staffs of Fracturing is loaded from its stand-in.
     public static void InstallMod(string name)
@@ -428,7 +427,7 @@ public static class World
         shared.m_skillType = Skills.SkillType.ElementalMagic;
         shared.m_damages = new DamageTypes { m_fire = damage };
         shared.m_damagesPerLevel = new DamageTypes { m_fire = damage * 0.25f };
-        shared.m_attack = new Attack { m_attackAnimation = "staff_cast", m_attackProjectile = attack, m_attackEitr = eitr, m_projectileVel = 30f };
+        shared.m_attack = new Attack { m_attackProjectile = attack, m_attackEitr = eitr, m_projectileVel = 30f };
         shared.m_secondaryAttack = new Attack { m_attackProjectile = secondary, m_attackEitr = eitr * 2f };
         items.Add(go);
     }
