@@ -252,7 +252,8 @@ public static class World
     /// <summary>The first inventory item whose prefab or name matches.</summary>
     public static ItemDrop.ItemData Find(string name)
         => Player.GetInventory().GetAllItems().FirstOrDefault(item => Describe(item).StartsWith(name, StringComparison.OrdinalIgnoreCase)
-            || (item.m_dropPrefab != null && item.m_dropPrefab.name == name) || item.m_shared.m_name == name);
+            || (item.m_dropPrefab != null && item.m_dropPrefab.name == name) || item.m_shared.m_name == name
+            || string.Equals(item.m_shared.m_name, "$item_" + name, StringComparison.OrdinalIgnoreCase));
 
     public static bool Equip(string name)
     {
