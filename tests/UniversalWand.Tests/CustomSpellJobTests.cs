@@ -135,5 +135,25 @@ namespace UniversalWand.Tests
             Assert.True(enemy == null || enemy.GetHealth() < 150f);
             Assert.Contains("[Game] Greydwarf takes", Output);
         }
+
+        [Fact]
+        public void TelekinesisKeepsABodyPulledToTheClosestDistanceWhileTheAimMoves()
+        {
+            Boot();
+            EquipWandWithCustomSpells();
+            World.Press(KeyCode.KeypadPlus);
+            World.Press(KeyCode.KeypadPlus);
+            Rigidbody log = World.Place("log", 6f).GetComponent<Rigidbody>();
+            World.Aim(new Vector3(0f, -0.17f, 1f));
+            World.Click("SecondaryAttack");
+            World.Hold("Block");
+            for (int frame = 0; frame < 120; frame++)
+            {
+                World.Aim(new Vector3(Mathf.Sin(frame * 0.037f) * 0.3f, -0.17f + 0.05f * Mathf.Cos(frame * 0.053f), 1f));
+                World.Frames(1);
+            }
+
+            Assert.NotNull(log.GetComponent<TelekinesisSpellHold>());
+        }
     }
 }

@@ -231,8 +231,8 @@ internal static class UniversalWandVisualFactory
                 var b1 = r * RadialSegments + next;
                 var t0 = (r + 1) * RadialSegments + s;
                 var t1 = (r + 1) * RadialSegments + next;
-                triangles[t++] = b0; triangles[t++] = t0; triangles[t++] = b1;
-                triangles[t++] = b1; triangles[t++] = t0; triangles[t++] = t1;
+                triangles[t++] = b0; triangles[t++] = b1; triangles[t++] = t0;
+                triangles[t++] = b1; triangles[t++] = t1; triangles[t++] = t0;
             }
         }
         triangles[t++] = 0; triangles[t++] = 2; triangles[t++] = 1;
