@@ -59,11 +59,10 @@ namespace UniversalWand.Core
         }
 
         /// <summary>
-        /// The single activation predicate (review RR1102 IDs 12/24). Today the two
-        /// predicates it replaced already agree EXCEPT a SP client mirroring a
-        /// PRE-NEGOTIATION dedicated server, where the unknown stamp forced the node off even
-        /// under the server's own "Everyone" override. In a world the authority branch decides,
-        /// even when that is false — the documented "old dedicated = Vanilla" behavior.
+        /// The single activation predicate for custom spells. Outside a world they are off; the
+        /// authority follows its own setting, and a client needs a confirmed server that has them on
+        /// with a fresh lease. In a world the authority branch decides, even when that is false —
+        /// the documented "old dedicated = Vanilla" behavior.
         /// </summary>
         public static bool Effective(bool inWorld, bool authority, bool localOn,
             bool confirmedServer, bool serverOn, bool leaseFresh)

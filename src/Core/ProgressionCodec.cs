@@ -10,8 +10,7 @@ namespace UniversalWand.Core
         // Vanilla tiers run 1..6, Resource Progression to 10, BossStone pushes further.
         // 100 is a rejection CEILING only — above any realistic tier, below any value whose
         // vanilla GetTotalStaffPower arithmetic (base * 1.25^(q-1) * skillFactor) could come
-        // near zero and, through the pre-fix Step 2 damage formula, heal or nuke (tenth
-        // review, RR1101 ID 12).
+        // near zero and, through the damage formula, heal or nuke.
         private const int MaximumSupportedQuality = 100;
 
         public static string Encode(IEnumerable<KeyValuePair<string, int>> qualities)

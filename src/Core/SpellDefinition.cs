@@ -47,7 +47,7 @@ namespace UniversalWand.Core
                 throw new ArgumentException("Spell ID must contain only lowercase letters, digits, '.', '_' or '-'.", "Id");
             if (UnlockPolicy == SpellUnlockPolicy.SourceWeapon &&
                 string.IsNullOrWhiteSpace(SourcePrefab))
-                throw new ArgumentException("A Step 1 spell requires a source prefab.", "SourcePrefab");
+                throw new ArgumentException("A source-weapon spell requires a source prefab.", "SourcePrefab");
             if (string.IsNullOrWhiteSpace(DisplayName))
                 throw new ArgumentException("Display name is required.", "DisplayName");
             if (DirectSlot < -1 || DirectSlot > 9)

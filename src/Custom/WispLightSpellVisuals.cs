@@ -6,7 +6,7 @@ using Jotunn.Managers;
 namespace UniversalWand.Custom
 {
     // A single client-only wisp owns the deliberately tiny light, writable additive
-    // particle renderer and individual flight state for the Step 2 cast.
+    // particle renderer and individual flight state for the cast.
     internal sealed class WispLightSpellVisuals : IDisposable
     {
         internal const float CastLifetime = 30f;
@@ -272,7 +272,7 @@ namespace UniversalWand.Custom
             if (_material.HasProperty("_Color")) _material.SetColor("_Color", Color.white);
             if (_material.HasProperty("_TintColor")) _material.SetColor("_TintColor", Color.white);
             // Additive alpha blending (SrcAlpha, One) for the visible emission.
-            if (_material.HasProperty("_Mode")) _material.SetFloat("_Mode", 2f); // Transparent
+            if (_material.HasProperty("_Mode")) _material.SetFloat("_Mode", 2f); // Fade
             if (_material.HasProperty("_SrcBlend")) _material.SetFloat("_SrcBlend", 5f); // SrcAlpha
             if (_material.HasProperty("_DstBlend")) _material.SetFloat("_DstBlend", 1f); // One
             if (_material.HasProperty("_ZWrite")) _material.SetFloat("_ZWrite", 0f);
