@@ -48,17 +48,17 @@ internal sealed class ForwardShieldSpellVisual : MonoBehaviour
     /// </summary>
     private void Build()
     {
-        const int hexCount = 16;
+        const int sideCount = 16;
         const float radiusX = 1.2f;
         const float radiusY = 1.35f;
 
-        Vector3[] vertices = new Vector3[hexCount + 1];
-        int[] triangles = new int[hexCount * 2 * 3];
-        Vector3[] rim = new Vector3[hexCount];
+        Vector3[] vertices = new Vector3[sideCount + 1];
+        int[] triangles = new int[sideCount * 2 * 3];
+        Vector3[] rim = new Vector3[sideCount];
 
-        for (int i = 0; i < hexCount; i++)
+        for (int i = 0; i < sideCount; i++)
         {
-            float angle = i * 2f * Mathf.PI / hexCount;
+            float angle = i * 2f * Mathf.PI / sideCount;
             Vector3 point = new(
                 Mathf.Cos(angle) * radiusX,
                 Mathf.Sin(angle) * radiusY,
@@ -66,7 +66,7 @@ internal sealed class ForwardShieldSpellVisual : MonoBehaviour
             vertices[i + 1] = point;
             rim[i] = point;
             int a = i + 1;
-            int b = (i + 1) % hexCount + 1;
+            int b = (i + 1) % sideCount + 1;
 
             triangles[i * 6] = 0;
             triangles[(i * 6) + 1] = a;
@@ -99,7 +99,7 @@ internal sealed class ForwardShieldSpellVisual : MonoBehaviour
         LineRenderer rimLine = gameObject.AddComponent<LineRenderer>();
         rimLine.useWorldSpace = false;
         rimLine.loop = true;
-        rimLine.positionCount = hexCount;
+        rimLine.positionCount = sideCount;
         rimLine.SetPositions(rim);
         rimLine.startWidth = rimLine.endWidth = 0.035f;
         rimLine.startColor = rimLine.endColor = Color.white;

@@ -180,7 +180,7 @@ internal sealed class LightningPendingStrike : MonoBehaviour
     private float _damage;
     private float _skillLevel;
     private int _worldLevel;
-    private float _at;
+    private float _strikeTime;
     private bool _finished;
 
     internal void Initialize(
@@ -195,7 +195,7 @@ internal sealed class LightningPendingStrike : MonoBehaviour
         _damage = damage;
         _skillLevel = skillLevel;
         _worldLevel = worldLevel;
-        _at = Time.time + LightningSpellTiming.ImpactTime;
+        _strikeTime = Time.time + LightningSpellTiming.ImpactTime;
     }
 
     internal void CancelIfNoLongerAllowed()
@@ -229,7 +229,7 @@ internal sealed class LightningPendingStrike : MonoBehaviour
             Destroy(gameObject);
             return;
         }
-        if (Time.time < _at)
+        if (Time.time < _strikeTime)
             return;
 
         _finished = true;

@@ -192,9 +192,9 @@ namespace UniversalWand.Custom
                 foreach (ZSFX candidate in prefab.GetComponentsInChildren<ZSFX>(true))
                 {
                     if (candidate.m_audioClips == null) continue;
-                    foreach (AudioClip random in candidate.m_audioClips)
+                    foreach (AudioClip candidateClip in candidate.m_audioClips)
                     {
-                        if (random != null) { clip = random; break; }
+                        if (candidateClip != null) { clip = candidateClip; break; }
                     }
                     if (clip != null) break;
                 }

@@ -10,14 +10,14 @@ namespace UniversalWand.Custom
         private bool _active;
         private bool _canRelease;
         private bool _raised;
-        private float _held;
+        private float _heldSeconds;
 
         internal void Begin(bool acquisition)
         {
             _active = true;
             _canRelease = !acquisition;
             _raised = false;
-            _held = 0f;
+            _heldSeconds = 0f;
         }
 
         internal TelekinesisSecondaryAction Tick(bool held, bool inputAllowed, float deltaTime)
@@ -35,9 +35,9 @@ namespace UniversalWand.Custom
             {
                 if (!float.IsNaN(deltaTime) && !float.IsInfinity(deltaTime))
                 {
-                    _held += Math.Max(0f, Math.Min(0.1f, deltaTime));
+                    _heldSeconds += Math.Max(0f, Math.Min(0.1f, deltaTime));
                 }
-                if (!_canRelease || _held >= HoldThreshold)
+                if (!_canRelease || _heldSeconds >= HoldThreshold)
                 {
                     _raised = true;
                     return TelekinesisSecondaryAction.Raise;
@@ -52,7 +52,7 @@ namespace UniversalWand.Custom
         internal void Cancel()
         {
             _active = false;
-            _held = 0f;
+            _heldSeconds = 0f;
             _raised = false;
         }
     }

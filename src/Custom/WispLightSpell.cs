@@ -108,19 +108,19 @@ namespace UniversalWand.Custom
             if (_disposed || visual == null || caster == null || GUIManager.IsHeadless()) return;
             EnsureDriver();
 
-            long player = caster.GetInstanceID();
+            long owner = caster.GetInstanceID();
             switch (visual.Kind)
             {
                 case CustomVisualKind.LightThrown:
                 case CustomVisualKind.LightPlaced:
-                    _visuals.Spawn(player, visual.Origin, visual.Direction, visual.Kind == CustomVisualKind.LightPlaced);
+                    _visuals.Spawn(owner, visual.Origin, visual.Direction, visual.Kind == CustomVisualKind.LightPlaced);
                     break;
                 case CustomVisualKind.LightTip:
                     Transform? tip = FindTip(caster);
-                    _visuals.SetPassive(player, tip != null ? tip.position : visual.Origin, true, tip);
+                    _visuals.SetPassive(owner, tip != null ? tip.position : visual.Origin, true, tip);
                     break;
                 case CustomVisualKind.LightTipOff:
-                    _visuals.SetPassive(player, visual.Origin, false, null);
+                    _visuals.SetPassive(owner, visual.Origin, false, null);
                     break;
             }
         }
