@@ -60,7 +60,7 @@ namespace UniversalWand.Custom
                 {
                     var server = _world.GetServerPeer();
                     if (server == null || server.m_uid != _serverUid) { _serverUid = server != null ? server.m_uid : 0; _confirmed = false; _lastPolicy = -100f; _nextHello = 0f; }
-                    if (server != null && ModCompatibility.IsModuleOnServer("com.universalwand.valheim") && Time.unscaledTime >= _nextHello) { var p = Header(Hello); _rpc.SendPackage(server.m_uid, p); _nextHello = Time.unscaledTime + 2f; }
+                    if (server != null && ModCompatibility.IsModuleOnServer("com.universalwand.valheim") && Time.unscaledTime >= _nextHello) { _rpc.SendPackage(server.m_uid, Header(Hello)); _nextHello = Time.unscaledTime + 2f; }
                 }
                 _lastLocalOn = enabled;
             }
@@ -136,7 +136,7 @@ namespace UniversalWand.Custom
         }
         internal static bool Validate(CustomSpellVisual v)
         {
-            return v != null && v.CastId > 0 && (int)v.Kind >= 1 && (int)v.Kind <= 12 && v.Kind != CustomVisualKind.ForwardShield &&
+            return v != null && v.CastId > 0 && v.Kind >= CustomVisualKind.LightThrown && v.Kind <= CustomVisualKind.TelekinesisRelease && v.Kind != CustomVisualKind.ForwardShield &&
                 v.Kind != CustomVisualKind.ForwardShieldOff && v.Kind != CustomVisualKind.LightningStrike &&
                 v.Kind != CustomVisualKind.SpiritOrbLaunch && v.Kind != CustomVisualKind.SpiritOrbImpact &&
                 CustomSpellUtility.Finite(v.Origin) && CustomSpellUtility.Finite(v.Direction) &&

@@ -65,7 +65,7 @@ namespace UniversalWand.Custom
         public void Stop(Player player)
         {
             if (_context != null && (player == null || player == _context.Caster))
-            { var context = _context; int id = _castId; _context = null; _capacity = 0f; _expires = 0f; DestroyVisual(ref _visual); Publish(context, new CustomSpellVisual { Kind = CustomVisualKind.ForwardShieldOff, CastId = id, Origin = context.Caster != null ? context.Caster.GetCenterPoint() : context.Origin }); }
+            { var context = _context; _context = null; _capacity = 0f; _expires = 0f; DestroyVisual(ref _visual); Publish(context, new CustomSpellVisual { Kind = CustomVisualKind.ForwardShieldOff, CastId = _castId, Origin = context.Caster != null ? context.Caster.GetCenterPoint() : context.Origin }); }
             if (player == null) { foreach (var visual in _remote.Values) if (visual != null) UnityEngine.Object.Destroy(visual.gameObject); _remote.Clear(); _stoppedVisuals.Clear(); _stoppedOrder.Clear(); }
         }
         public void PlayVisual(CustomSpellVisual visual, Player caster)

@@ -49,8 +49,8 @@ internal sealed class ForwardShieldSpellVisual : MonoBehaviour
     private void Build()
     {
         const int sideCount = 16;
-        const float radiusX = 1.2f;
-        const float radiusY = 1.35f;
+        const float radiusX = ForwardShieldSpellMath.HalfWidth;
+        const float radiusY = ForwardShieldSpellMath.HalfHeight;
 
         Vector3[] vertices = new Vector3[sideCount + 1];
         int[] triangles = new int[sideCount * 2 * 3];
@@ -173,7 +173,7 @@ internal sealed class ForwardShieldSpellVisual : MonoBehaviour
 
         Vector3 facing = ForwardShieldSpell.Facing(_caster);
         Vector3 center = _caster.GetCenterPoint();
-        transform.position = center + (facing * 0.75f);
+        transform.position = center + (facing * ForwardShieldSpellMath.FrontOffset);
         transform.rotation = Quaternion.LookRotation(facing);
     }
 

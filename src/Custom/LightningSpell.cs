@@ -288,7 +288,7 @@ internal sealed class LightningPendingStrike : MonoBehaviour
                 m_itemLevel = 1,
                 m_itemWorldLevel = (byte)(_worldLevel >= 0
                     ? _worldLevel
-                    : (int)global::Game.m_worldLevel),
+                    : global::Game.m_worldLevel),
                 m_toolTier = 4,
                 m_radius = LightningSpell.Radius,
                 m_hitType = HitData.HitType.PlayerHit

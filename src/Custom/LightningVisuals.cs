@@ -128,7 +128,7 @@ namespace UniversalWand.Custom
             _thunder = CreateThunder();
 
             // Keep the effect alive until the thunder clip has played out.
-            _cleanupAge = _thunder != null ? Mathf.Max(2.05f, 1.15f + Mathf.Min(12f, _thunder.clip.length) + 0.1f) : 2.05f;
+            _cleanupAge = _thunder != null ? Mathf.Max(LightningSpellTiming.Lifetime, LightningSpellTiming.ImpactTime + Mathf.Min(12f, _thunder.clip.length) + 0.1f) : LightningSpellTiming.Lifetime;
             UpdateVisuals(0f);
         }
 
@@ -226,7 +226,7 @@ namespace UniversalWand.Custom
                 return;
             }
 
-            if (age >= 2.05f)
+            if (age >= LightningSpellTiming.Lifetime)
             {
                 if (!_visualEnded)
                 {
@@ -257,7 +257,7 @@ namespace UniversalWand.Custom
 
         private void UpdateVisuals(float age)
         {
-            float ageSinceStrike = age - 1.15f;
+            float ageSinceStrike = age - LightningSpellTiming.ImpactTime;
             bool strike = ageSinceStrike >= 0f;
             if (strike && !_struck)
             {
@@ -289,7 +289,7 @@ namespace UniversalWand.Custom
             if (_light != null)
             {
                 _light.color = ageSinceStrike > 0.22f ? new Color(1f, 0.14f, 0.21f) : new Color(0.38f, 0.65f, 1f);
-                _light.intensity = strike ? 8f * flash * flash : Mathf.Clamp01(age / 0.5f) * 0.35f;
+                _light.intensity = strike ? 8f * flash * flash : Mathf.Clamp01(age / LightningSpellTiming.CircleDuration) * 0.35f;
             }
             if (_skyLight != null)
             {
@@ -297,7 +297,7 @@ namespace UniversalWand.Custom
             }
             if (_ring == null) return;
 
-            float radius = strike ? Mathf.Lerp(0.9f, 6f, Mathf.Clamp01(ageSinceStrike / 0.65f)) : Mathf.Lerp(1.9f, 0.9f, Mathf.Clamp01(age / 0.5f));
+            float radius = strike ? Mathf.Lerp(0.9f, LightningSpell.Radius, Mathf.Clamp01(ageSinceStrike / 0.65f)) : Mathf.Lerp(1.9f, 0.9f, Mathf.Clamp01(age / LightningSpellTiming.CircleDuration));
             Vector3 side = Vector3.Cross(_normal, Vector3.forward).normalized;
             if (side.sqrMagnitude < 0.01f)
                 side = Vector3.right;

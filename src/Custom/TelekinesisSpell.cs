@@ -43,7 +43,7 @@ namespace UniversalWand.Custom
         internal TelekinesisSpellFollow(float distance)
         {
             Distance = Finite(distance)
-                ? Clamp(distance, MinimumDistance, 28f)
+                ? Clamp(distance, MinimumDistance, TelekinesisSpell.AcquireRange)
                 : MinimumDistance;
         }
 

@@ -135,7 +135,7 @@ namespace UniversalWand.Custom
                 }
                 limit = Mathf.Min(limit, Mathf.Max(0f, hit.distance - 0.15f));
             }
-            if (limit < distance && limit < 2.5f)
+            if (limit < distance && limit < TelekinesisSpellFollow.MinimumDistance)
             {
                 Release();
                 return Anchor;

@@ -265,16 +265,15 @@ namespace UniversalWand.Custom
             {
                 name = "UniversalWandSoftWispMaterial",
                 hideFlags = HideFlags.DontSave,
-                // Transparent queue.
-                renderQueue = 3000
+                renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent
             };
             _material.mainTexture = _texture;
             if (_material.HasProperty("_Color")) _material.SetColor("_Color", Color.white);
             if (_material.HasProperty("_TintColor")) _material.SetColor("_TintColor", Color.white);
             // Additive alpha blending (SrcAlpha, One) for the visible emission.
             if (_material.HasProperty("_Mode")) _material.SetFloat("_Mode", 2f); // Fade
-            if (_material.HasProperty("_SrcBlend")) _material.SetFloat("_SrcBlend", 5f); // SrcAlpha
-            if (_material.HasProperty("_DstBlend")) _material.SetFloat("_DstBlend", 1f); // One
+            if (_material.HasProperty("_SrcBlend")) _material.SetFloat("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            if (_material.HasProperty("_DstBlend")) _material.SetFloat("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);
             if (_material.HasProperty("_ZWrite")) _material.SetFloat("_ZWrite", 0f);
             _material.SetOverrideTag("RenderType", "Transparent");
             _material.EnableKeyword("_ALPHABLEND_ON");

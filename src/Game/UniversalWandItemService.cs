@@ -72,8 +72,7 @@ internal sealed class UniversalWandItemService
         shared.m_weight = 1f;
         if (!GUIManager.IsHeadless())
         {
-            GameObject prefab = _customItem.ItemPrefab;
-            UniversalWandVisualFactory.ReplaceVisual(prefab, _logWarning);
+            UniversalWandVisualFactory.ReplaceVisual(_customItem.ItemPrefab, _logWarning);
         }
         if (!ItemManager.Instance.AddItem(_customItem))
             throw new InvalidOperationException("Jotunn rejected Universal Wand item registration.");
