@@ -383,7 +383,7 @@ namespace UniversalWand.Custom
 
         internal static bool HasAccess(Vector3 point)
         {
-            return PrivateArea.CheckAccess(point, 0f, flash: false, wardsOnly: true);
+            return PrivateArea.CheckAccess(point, 0f, flash: false, wardCheck: true);
         }
 
         internal static long NowMilliseconds => (long)((ZNet.instance != null

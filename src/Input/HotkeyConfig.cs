@@ -1,3 +1,4 @@
+using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UniversalWand.Core;

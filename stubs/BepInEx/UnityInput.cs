@@ -1,9 +1,8 @@
 // Stand-in for BepInEx.UnityInput / IInputSystem: keyboard state driven by the test host instead of Unity.
-// (Namespace BepInEx.Configuration: the project uses UnityInput with only "using BepInEx.Configuration" in scope.)
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace BepInEx.Configuration
+namespace BepInEx
 {
     public interface IInputSystem
     {

@@ -607,7 +607,7 @@ public class PrivateArea : MonoBehaviour
     private void OnDestroy() => s_allAreas.Remove(this);
 
     // Whether the local player may act at the point: false inside an active ward of someone who has not permitted them.
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardsOnly = false)
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         long player = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
         return !s_allAreas.Any(area => area != null && area.isActiveAndEnabled
