@@ -11,7 +11,7 @@ namespace UniversalWand.Core
         // 100 is a rejection CEILING only — above any realistic tier, below any value whose
         // vanilla GetTotalStaffPower arithmetic (base * 1.25^(q-1) * skillFactor) could come
         // near zero and, through the damage formula, heal or nuke.
-        private const int MaximumSupportedQuality = 100;
+        internal const int MaximumSupportedQuality = 100;
 
         public static string Encode(IEnumerable<KeyValuePair<string, int>> qualities)
         {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace UniversalWand.Custom
 {
     /// <summary>
-    /// Lightning Blast's heaven-to-ground tableau:
+    /// Lightning Strike's heaven-to-ground tableau:
     /// purple gathering bolts, a violent blue stroke, red discharge, and a ground ring.
     /// </summary>
     internal sealed class LightningVisuals : MonoBehaviour

@@ -33,7 +33,7 @@ internal sealed class UnlockService
     internal bool Record(Player? player, string? spellId, int quality)
     {
         if (player == null || string.IsNullOrEmpty(spellId) || quality < 1) return false;
-        quality = Math.Min(100, quality);
+        quality = Math.Min(ProgressionCodec.MaximumSupportedQuality, quality);
         string? encoded = ReadAndMigrate(player);
         PlayerProgressionCache cache = _cache.GetOrCreateValue(player);
         Refresh(cache, encoded);

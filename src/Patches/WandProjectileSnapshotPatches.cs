@@ -3,7 +3,7 @@ using HarmonyLib;
 
 namespace UniversalWand.Patches;
 
-internal static class WandProjectileSnapshotPatch
+internal static class WandProjectileSnapshotHooks
 {
     internal static void Capture(ref ItemDrop.ItemData item)
     {
@@ -26,7 +26,7 @@ internal static class WandProjectileSetupPatch
 {
     private static void Prefix(ref ItemDrop.ItemData item)
     {
-        WandProjectileSnapshotPatch.Capture(ref item);
+        WandProjectileSnapshotHooks.Capture(ref item);
     }
 }
 
@@ -35,7 +35,7 @@ internal static class WandSpawnAbilitySetupPatch
 {
     private static void Prefix(ref ItemDrop.ItemData item)
     {
-        WandProjectileSnapshotPatch.Capture(ref item);
+        WandProjectileSnapshotHooks.Capture(ref item);
     }
 }
 
@@ -44,6 +44,6 @@ internal static class WandAoeSetupPatch
 {
     private static void Prefix(ref ItemDrop.ItemData item)
     {
-        WandProjectileSnapshotPatch.Capture(ref item);
+        WandProjectileSnapshotHooks.Capture(ref item);
     }
 }
