@@ -184,14 +184,14 @@ internal static class UniversalWandVisualFactory
             }
         }
         if (points.Count == 0) return new Geometry { Direction = Vector3.up, Length = .41f };
-        var min2 = points[0]; var max2 = points[0];
-        for (var i = 1; i < points.Count; i++) { min2 = Vector3.Min(min2, points[i]); max2 = Vector3.Max(max2, points[i]); }
-        var size = max2 - min2;
+        var localMin = points[0]; var localMax = points[0];
+        for (var i = 1; i < points.Count; i++) { localMin = Vector3.Min(localMin, points[i]); localMax = Vector3.Max(localMax, points[i]); }
+        var size = localMax - localMin;
         var axis = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
-        var centre = (min2 + max2) * .5f;
+        var centre = (localMin + localMax) * .5f;
         var axisDirection = axis == 0 ? Vector3.right : axis == 1 ? Vector3.up : Vector3.forward;
-        var low = axis == 0 ? min2.x : axis == 1 ? min2.y : min2.z;
-        var high = axis == 0 ? max2.x : axis == 1 ? max2.y : max2.z;
+        var low = axis == 0 ? localMin.x : axis == 1 ? localMin.y : localMin.z;
+        var high = axis == 0 ? localMax.x : axis == 1 ? localMax.y : localMax.z;
         var pLow = centre; var pHigh = centre;
         if (axis == 0) { pLow.x = low; pHigh.x = high; }
         else if (axis == 1) { pLow.y = low; pHigh.y = high; }
