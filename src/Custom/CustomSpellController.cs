@@ -112,7 +112,7 @@ namespace UniversalWand.Custom
 
         private ICustomSpellModule Module(string mode)
         {
-            return mode == "custom.light" ? (ICustomSpellModule)_light
+            return mode == "custom.light" ? _light
                 : CustomSpellCatalog.IsTelekinesis(mode) ? _telekinesis : null;
         }
 

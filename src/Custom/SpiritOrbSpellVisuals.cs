@@ -88,7 +88,7 @@ namespace UniversalWand.Custom
             emission.rateOverTime = burst ? 0f : 24f;
             if (burst)
             {
-                emission.SetBursts(new[] { new UnityEngine.ParticleSystem.Burst(0f, (short)18) });
+                emission.SetBursts(new[] { new UnityEngine.ParticleSystem.Burst(0f, 18) });
             }
             UnityEngine.ParticleSystem.ShapeModule shape = particles.shape;
             shape.shapeType = UnityEngine.ParticleSystemShapeType.Sphere;
